@@ -12,7 +12,7 @@ namespace WinBtop;
 
 internal sealed class MonitorApp : IDisposable
 {
-    private readonly Sampler sampler = new(elevated: false);
+    private readonly Sampler sampler = new(synchronousInventory: false);
     private bool quit;
     private bool paused;
     private bool showHelp;

@@ -35,7 +35,7 @@ internal static class Program
         // When both flags are given, JSON output wins over the plain-text summary.
         if (args.Contains("--once") || args.Contains("--json"))
         {
-            using var sampler = new Sampler(detailed: true);
+            using var sampler = new Sampler(synchronousInventory: true);
             // The first read only primes the sampler's counters; rates and CPU percent need two
             // readings, so the one-second sleep sets the interval the second sample measures.
             sampler.Read();
