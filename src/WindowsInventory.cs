@@ -110,12 +110,15 @@ internal static class WindowsInventory
 
     /// <summary>
     /// Runs a script in Windows PowerShell and returns its standard output. The script goes in
-    /// encoded, so quotes reach PowerShell unchanged; errors stop it, and a non-zero exit throws
-    /// with PowerShell's error text.
+    /// encoded, so quotes reach PowerShell unchanged; an error stops it, and the non-zero exit
+    /// throws with PowerShell's error message.
     /// </summary>
     public static string RunPowerShell(string script)
     {
-        var prelude = "$ErrorActionPreference = 'Stop'; $ProgressPreference = 'SilentlyContinue'; [Console]::OutputEncoding = [Text.UTF8Encoding]::new($false)\n";
+        // An error is written as its plain message; left to PowerShell, an encoded command reports
+        // it as CLIXML.
+        var wrapped = "$ErrorActionPreference = 'Stop'; $ProgressPreference = 'SilentlyContinue'; [Console]::OutputEncoding = [Text.UTF8Encoding]::new($false)\n"
+            + "try {\n" + script + "\n} catch { [Console]::Error.WriteLine($_.Exception.Message); exit 1 }";
         var start = new ProcessStartInfo("powershell.exe")
         {
             RedirectStandardOutput = true,
@@ -124,7 +127,7 @@ internal static class WindowsInventory
             UseShellExecute = false,
             CreateNoWindow = true
         };
-        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(prelude + script)) })
+        foreach (var argument in new[] { "-NoProfile", "-NonInteractive", "-EncodedCommand", Convert.ToBase64String(Encoding.Unicode.GetBytes(wrapped)) })
         {
             start.ArgumentList.Add(argument);
         }

@@ -122,7 +122,7 @@ function Stop-One($service) {
 
 function Start-One($service, $services) {
     if ($service.StartMode -eq 'Disabled') { throw "Service '$($service.Name)' cannot be started due to the following error: Cannot start service $($service.Name) on computer '.'." }
-    if ($service.State -ne 'Running' -and $service.PSObject.Properties['ProcessId']) { $service.ProcessId = 4 + ($services | Measure-Object ProcessId -Maximum).Maximum }
+    if ($service.State -ne 'Running' -and $service.PSObject.Properties['ProcessId']) { $service.ProcessId = 4 + [int]($services | Measure-Object ProcessId -Maximum).Maximum }
     $service.State = 'Running'; $service.AcceptStop = $true
 }
 
