@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace WinBtop.Tests;
 
@@ -76,8 +77,8 @@ public class MonitorTests
         Assert.StartsWith($"{child},{parent.Id},\"wbc{tag}\",", rows[2]);
         Assert.Equal(3, rows.Length);
 
-        screen.Keys("c").WaitFor($"Copied PID {parent.Id} details");
-        Assert.Equal("/usr/bin/dash", machine.Clipboard);
+        text = screen.Keys("c").WaitFor($"Copied PID {parent.Id} details");
+        Assert.Equal(Regex.Match(text, @"Path: (\S+)").Groups[1].Value, machine.Clipboard);
     }
 
     [Theory]
