@@ -57,8 +57,7 @@ public class CommandLineTests
         Assert.Equal(0, code);
         var sample = JsonDocument.Parse(output).RootElement;
 
-        var processors = File.ReadLines("/proc/stat").Count(l => l.Length > 3 && l.StartsWith("cpu") && char.IsDigit(l[3]));
-        Assert.Equal(processors, sample.GetProperty("Cpu").GetProperty("CorePercents").GetArrayLength());
+        Assert.Equal(Machine.Processors, sample.GetProperty("Cpu").GetProperty("CorePercents").GetArrayLength());
         var memTotal = File.ReadLines("/proc/meminfo").First(l => l.StartsWith("MemTotal:")).Split(' ', StringSplitOptions.RemoveEmptyEntries)[1];
         Assert.Equal(ulong.Parse(memTotal) * 1024, sample.GetProperty("Memory").GetProperty("TotalBytes").GetUInt64());
         var sleeper = sample.GetProperty("Processes").EnumerateArray().Single(p => p.GetProperty("Pid").GetInt32() == child.Id);

@@ -12,6 +12,11 @@ namespace WinBtop.Tests;
 internal sealed class Machine
 {
     public static readonly string Stubs = FindStubs();
+
+    /// <summary>
+    /// This machine's logical processors, as the cpuN lines of /proc/stat count them.
+    /// </summary>
+    public static int Processors => File.ReadLines("/proc/stat").Count(l => l.Length > 3 && l.StartsWith("cpu") && char.IsDigit(l[3]));
     public readonly string Dir = Directory.CreateTempSubdirectory("winbtop-").FullName;
     public readonly JsonObject Data = JsonNode.Parse(File.ReadAllText(Path.Combine(Stubs, "machine.json")))!.AsObject();
 

@@ -10,7 +10,7 @@ public class RuleTests
         var reader = new CpuReader();
         var first = reader.Read();
         Assert.Equal(0, first.TotalPercent);
-        Assert.Equal(File.ReadLines("/proc/stat").Count(l => l.Length > 3 && l.StartsWith("cpu") && char.IsDigit(l[3])), first.CorePercents.Length);
+        Assert.Equal(Machine.Processors, first.CorePercents.Length);
         Assert.All(first.CorePercents, core => Assert.Equal(0, core));
 
         var until = DateTime.UtcNow.AddMilliseconds(600);
