@@ -2349,7 +2349,7 @@ internal sealed class MonitorApp : IDisposable
         int y = (height - h) / 2 + 1;
         canvas.Box(x, y, w, h, "help");
         for (int i = 0; i < Math.Max(0, h - 2) && i < lines.Length; i++)
-            canvas.Text(y + 1 + i, x + 2, "\u001b[38;2;91;206;250m", lines[i]);
+            canvas.Text(y + 1 + i, x + 1, "\u001b[38;2;91;206;250m", (" " + Text.Fit(lines[i], w - 3)).PadRight(w - 2));
     }
 
     /// <summary>

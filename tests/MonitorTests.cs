@@ -17,7 +17,7 @@ public class MonitorTests
         foreach (var panel in new[] { "mem / net", "RAM ", "NET down", "system / disks", "Uptime", "processes sort:cpu desc", "PellazoTop v0.7 started" })
             Assert.Contains(panel, text);
 
-        screen.Keys("h").WaitFor("toggle this help");
+        screen.Keys("h").WaitFor(s => Regex.IsMatch(s, "│ h / F1      toggle this help {51}│"), "the help row drawn whole");
         screen.Keys("h").WaitFor(s => !s.Contains("toggle this help"), "help to close");
         screen.Keys("Space").WaitFor("PAUSED");
         screen.Keys("Space").WaitFor("1000 ms");
