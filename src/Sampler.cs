@@ -133,18 +133,18 @@ internal sealed class Sampler : IDisposable
             return;
         }
 
-        // The deadline was already pushed forward, so a tick that finds a read still running skips
-        // this cycle entirely instead of queuing another read.
+        // A tick that finds a read still running queues no other read, but gives the deadline back,
+        // so a view change or refresh made meanwhile is read on the first tick after it completes.
         if (this.inventoryTask is { IsCompleted: false })
         {
+            this.nextInventoryRead = DateTime.MinValue;
             return;
         }
 
         var viewToRead = this.activeView;
         // The task captures viewToRead instead of reading activeView, so a view switch mid-read
         // still stores results for the view that was requested. Only one read runs at a time. A
-        // request made while one is running is dropped until the 90-second timer expires again, or
-        // a view change or RefreshInventory resets it.
+        // request made while one is running waits for it to complete.
         this.inventoryTask = Task.Run(() =>
         {
             if (!this.disposed)

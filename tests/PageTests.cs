@@ -98,6 +98,16 @@ public class PageTests
     }
 
     [Fact]
+    public void PageChosenWhileAnotherIsReadIsReadWhenThatReadEnds()
+    {
+        var machine = new Machine();
+        using var screen = machine.Monitor();
+        screen.Keys("-", "-", "-", "3");
+        Thread.Sleep(500);
+        screen.Keys("4").WaitFor("198.51.100.7:443", 30);
+    }
+
+    [Fact]
     public void FailingReaderLeavesItsPageEmptyAndTheMonitorRunning()
     {
         var machine = new Machine();
