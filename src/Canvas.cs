@@ -18,7 +18,7 @@ internal sealed class Canvas {
         for (var row = 0; row < height; row++) {
             // Each cell starts as a space with the reset sequence, so Render always has a colour
             // to compare against.
-            for (var col = 0; col < width; col++) cells[row, col] = new Cell(' ', "\u001b[0m");
+            for (var col = 0; col < width; col++) cells[row, col] = new Cell(' ', Theme.Reset);
         }
     }
 
@@ -33,7 +33,7 @@ internal sealed class Canvas {
         var top = y - 1;
         var right = Math.Min(width - 1, left + w - 1);
         var bottom = Math.Min(height - 1, top + h - 1);
-        var border = "\u001b[38;2;91;206;250m";
+        var border = Theme.Border;
         Set(top, left, '╭', border);
         Set(top, right, '╮', border);
         Set(bottom, left, '╰', border);
@@ -48,7 +48,7 @@ internal sealed class Canvas {
         }
         // Title starts two columns in, just past the top-left corner, and is padded with a space
         // on each side.
-        Text(y, x + 2, "\u001b[1;38;2;245;169;184m", " " + title + " ");
+        Text(y, x + 2, Theme.Title, " " + title + " ");
     }
 
     public void Text(int y, int x, string color, string text) {
@@ -85,7 +85,7 @@ internal sealed class Canvas {
             // No newline after the last row; one there would scroll the console by a line.
             if (row < height - 1) builder.Append('\n');
         }
-        builder.Append("\u001b[0m");
+        builder.Append(Theme.Reset);
         return builder.ToString();
     }
 

@@ -1485,8 +1485,8 @@ internal sealed class MonitorApp : IDisposable
         // assume at least that much room.
         if (width < 80 || height < 24)
         {
-            canvas.Text(1, 1, "\u001b[38;2;255;118;150m", "winbtop needs at least 80x24 cells.");
-            canvas.Text(2, 1, "\u001b[38;2;255;255;255m", $"Current: {width}x{height}. Press q to quit.");
+            canvas.Text(1, 1, Theme.Error, "winbtop needs at least 80x24 cells.");
+            canvas.Text(2, 1, Theme.Muted, $"Current: {width}x{height}. Press q to quit.");
             Terminal.Write(canvas.Render());
             return;
         }
@@ -1509,12 +1509,12 @@ internal sealed class MonitorApp : IDisposable
                 : mode;
         HealthScore health = ComputeHealthScore();
         string headerText = $"{header} health {health.Score:0}% {health.Label}  {now:yyyy-MM-dd HH:mm:ss}  {headerMode}  1 mon 2 usb 3 svc 4 net 5 start 6 events 7 drv 8 sec 9 tasks F9 fw F10 users";
-        canvas.Text(1, 1, "\u001b[1;38;2;245;169;184m", Text.Fit(headerText, width));
+        canvas.Text(1, 1, Theme.Title, Text.Fit(headerText, width));
         if (!string.IsNullOrWhiteSpace(statusMessage))
         {
             // The status message is right-aligned on the header row and clipped to fit. It is
             // drawn yellow while an action is armed.
-            canvas.Text(1, Math.Max(1, width - Math.Min(width - 1, statusMessage.Length + 2)), pendingAction is null ? "\u001b[38;2;91;206;250m" : "\u001b[38;2;255;219;128m", Text.Fit(statusMessage, Math.Min(width - 2, statusMessage.Length)));
+            canvas.Text(1, Math.Max(1, width - Math.Min(width - 1, statusMessage.Length + 2)), pendingAction is null ? Theme.Highlight : Theme.Warn, Text.Fit(statusMessage, Math.Min(width - 2, statusMessage.Length)));
         }
 
         // The log panel takes a sixth of the height, kept between 4 and 6 rows. Example: a height
@@ -1602,17 +1602,17 @@ internal sealed class MonitorApp : IDisposable
         int left = Math.Max(1, (width - title[0].Length) / 2 + 1);
         string[] colors =
         [
-            "\u001b[38;2;91;206;250m",
-            "\u001b[38;2;245;169;184m",
-            "\u001b[38;2;255;255;255m",
-            "\u001b[38;2;245;169;184m",
-            "\u001b[38;2;91;206;250m",
-            "\u001b[38;2;255;255;255m"
+            Theme.TransBlue,
+            Theme.TransPink,
+            Theme.TransWhite,
+            Theme.TransPink,
+            Theme.TransBlue,
+            Theme.TransWhite
         ];
         for (int i = 0; i < title.Length; i++)
             canvas.Text(top + i, left, colors[i], title[i]);
-        canvas.Text(top + title.Length + 2, Math.Max(1, (width - 36) / 2), "\u001b[38;2;91;206;250m", "Windows Terminal system cockpit v0.7");
-        canvas.Text(top + title.Length + 3, Math.Max(1, (width - 30) / 2), "\u001b[38;2;205;219;236m", "trans colors, admin powers, logs");
+        canvas.Text(top + title.Length + 2, Math.Max(1, (width - 36) / 2), Theme.Highlight, "Windows Terminal system cockpit v0.7");
+        canvas.Text(top + title.Length + 3, Math.Max(1, (width - 30) / 2), Theme.SoftText, "trans colors, admin powers, logs");
     }
 
     /// <summary>
@@ -1668,9 +1668,9 @@ internal sealed class MonitorApp : IDisposable
             LogEntry entry = recent[i];
             string color = entry.Level switch
             {
-                LogLevel.Warn => "\u001b[38;2;255;219;128m",
-                LogLevel.Error => "\u001b[38;2;255;118;150m",
-                _ => "\u001b[38;2;205;219;236m"
+                LogLevel.Warn => Theme.Warn,
+                LogLevel.Error => Theme.Error,
+                _ => Theme.SoftText
             };
             canvas.Text(y + 1 + i, x + 2, color, Text.Fit($"{entry.Time:HH:mm:ss} [{entry.Level}] {entry.Message}", Math.Max(5, w - 4)));
         }
@@ -1679,9 +1679,9 @@ internal sealed class MonitorApp : IDisposable
     private void DrawCpu(Canvas canvas, int x, int y, int w, int h)
     {
         canvas.Box(x, y, w, h, "cpu");
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Total {snapshot.Cpu.TotalPercent,5:0.0}%");
-        canvas.Text(y + 1, x + 17, "\u001b[38;2;255;255;255m", $"Logical CPUs: {snapshot.Cpu.CorePercents.Length}");
-        canvas.Text(y + 2, x + 2, "\u001b[38;2;245;169;184m", Graph.Line(snapshot.Cpu.History, Math.Max(1, w - 4), 100));
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Total {snapshot.Cpu.TotalPercent,5:0.0}%");
+        canvas.Text(y + 1, x + 17, Theme.Muted, $"Logical CPUs: {snapshot.Cpu.CorePercents.Length}");
+        canvas.Text(y + 2, x + 2, Theme.Cpu, Graph.Line(snapshot.Cpu.History, Math.Max(1, w - 4), 100));
 
         DrawPellazoTopArt(canvas, x, y, w, h);
 
@@ -1700,9 +1700,9 @@ internal sealed class MonitorApp : IDisposable
             // Bar width is between 5 and 12 cells, shrinking to leave room for the percentage text
             // on the right.
             int bar = Math.Max(5, Math.Min(12, x + w - column - 11));
-            canvas.Text(row, column, "\u001b[38;2;255;255;255m", $"cpu{i,2}");
+            canvas.Text(row, column, Theme.Muted, $"cpu{i,2}");
             canvas.Text(row, column + 6, Color.Percent(value), Meter(value, bar));
-            canvas.Text(row, column + 8 + bar, "\u001b[38;2;205;219;236m", $"{value,5:0}%");
+            canvas.Text(row, column + 8 + bar, Theme.SoftText, $"{value,5:0}%");
         }
     }
 
@@ -1726,12 +1726,12 @@ internal sealed class MonitorApp : IDisposable
         ];
         string[] colors =
         [
-            "\u001b[38;2;91;206;250m",
-            "\u001b[38;2;245;169;184m",
-            "\u001b[38;2;255;255;255m",
-            "\u001b[38;2;245;169;184m",
-            "\u001b[38;2;91;206;250m",
-            "\u001b[38;2;255;255;255m"
+            Theme.TransBlue,
+            Theme.TransPink,
+            Theme.TransWhite,
+            Theme.TransPink,
+            Theme.TransBlue,
+            Theme.TransWhite
         ];
         int left = x + w - art[0].Length - 3;
         int top = y + 2;
@@ -1746,22 +1746,22 @@ internal sealed class MonitorApp : IDisposable
         // Byte counts are converted with 1024-based steps to GiB.
         double usedGiB = mem.UsedBytes / 1024.0 / 1024.0 / 1024.0;
         double totalGiB = mem.TotalBytes / 1024.0 / 1024.0 / 1024.0;
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"RAM {usedGiB:0.0}/{totalGiB:0.0} GiB");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"RAM {usedGiB:0.0}/{totalGiB:0.0} GiB");
         canvas.Text(y + 1, x + Math.Min(w - 16, 24), Color.Percent(mem.UsedPercent), Meter(mem.UsedPercent, Math.Max(8, w - 32)));
-        canvas.Text(y + 2, x + 2, "\u001b[38;2;255;255;255m", Graph.Line(mem.History, Math.Max(1, w - 4), 100));
+        canvas.Text(y + 2, x + 2, Theme.Memory, Graph.Line(mem.History, Math.Max(1, w - 4), 100));
 
         NetworkSnapshot net = snapshot.Network;
-        canvas.Text(y + 4, x + 2, "\u001b[38;2;91;206;250m", $"NET down {Units.Rate(net.DownloadBytesPerSec),12}  up {Units.Rate(net.UploadBytesPerSec),12}");
+        canvas.Text(y + 4, x + 2, Theme.Net, $"NET down {Units.Rate(net.DownloadBytesPerSec),12}  up {Units.Rate(net.UploadBytesPerSec),12}");
         // The net graph scales to the snapshot's history maximum, with at least 1 so a quiet link
         // cannot divide by zero.
-        canvas.Text(y + 5, x + 2, "\u001b[38;2;91;206;250m", Graph.Line(net.History, Math.Max(1, w - 4), Math.Max(1, net.HistoryMax)));
+        canvas.Text(y + 5, x + 2, Theme.Net, Graph.Line(net.History, Math.Max(1, w - 4), Math.Max(1, net.HistoryMax)));
         int row = y + 6;
         if (row < y + h - 1)
-            canvas.Text(row++, x + 2, "\u001b[38;2;205;219;236m", $"Session down {Units.Size(net.TotalDownloadedBytes)}  up {Units.Size(net.TotalUploadedBytes)}");
+            canvas.Text(row++, x + 2, Theme.SoftText, $"Session down {Units.Size(net.TotalDownloadedBytes)}  up {Units.Size(net.TotalUploadedBytes)}");
         // Adapter rows take whatever height is left after the fixed lines above.
         foreach (AdapterSnapshot adapter in net.Adapters.Take(Math.Max(0, h - 8)))
         {
-            canvas.Text(row++, x + 2, "\u001b[38;2;255;255;255m", $"{Text.Fit(adapter.Name, 20),-20} {Units.Rate(adapter.DownloadBytesPerSec),10} {Units.Rate(adapter.UploadBytesPerSec),10}");
+            canvas.Text(row++, x + 2, Theme.Muted, $"{Text.Fit(adapter.Name, 20),-20} {Units.Rate(adapter.DownloadBytesPerSec),10} {Units.Rate(adapter.UploadBytesPerSec),10}");
         }
     }
 
@@ -1771,22 +1771,22 @@ internal sealed class MonitorApp : IDisposable
         SystemSnapshot system = snapshot.System;
         string battery = system.BatteryPercent is null ? "battery n/a" : $"battery {system.BatteryPercent:0}%";
         string ac = system.OnAcPower is null ? "" : system.OnAcPower.Value ? " AC" : " battery";
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit(system.MachineName, Math.Max(8, w / 3)));
-        canvas.Text(y + 1, x + Math.Max(15, w / 3 + 1), "\u001b[38;2;255;255;255m", Text.Fit(system.OsDescription, Math.Max(10, w - w / 3 - 4)));
-        canvas.Text(y + 2, x + 2, "\u001b[38;2;255;255;255m", $"Uptime {Units.Duration(system.Uptime)}");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, Text.Fit(system.MachineName, Math.Max(8, w / 3)));
+        canvas.Text(y + 1, x + Math.Max(15, w / 3 + 1), Theme.Muted, Text.Fit(system.OsDescription, Math.Max(10, w - w / 3 - 4)));
+        canvas.Text(y + 2, x + 2, Theme.Muted, $"Uptime {Units.Duration(system.Uptime)}");
         // The colour uses the battery's missing share, so a low battery draws as high usage. A
         // missing battery counts as 100%.
         canvas.Text(y + 2, x + Math.Max(22, w / 2), Color.Percent(100 - (system.BatteryPercent ?? 100)), Text.Fit(battery + ac, Math.Max(8, w / 2 - 3)));
         if (w >= 62)
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;205;219;236m", $"RAM free {Units.Size(snapshot.Memory.AvailableBytes)}  Commit {Units.Size(snapshot.Memory.PageFileUsedBytes)}/{Units.Size(snapshot.Memory.PageFileTotalBytes)}");
+            canvas.Text(y + 3, x + 2, Theme.SoftText, $"RAM free {Units.Size(snapshot.Memory.AvailableBytes)}  Commit {Units.Size(snapshot.Memory.PageFileUsedBytes)}/{Units.Size(snapshot.Memory.PageFileTotalBytes)}");
 
         int row = y + 4;
-        canvas.Text(row++, x + 2, "\u001b[1;38;2;245;169;184m", " DRIVE      USED        FREE        TOTAL");
+        canvas.Text(row++, x + 2, Theme.Title, " DRIVE      USED        FREE        TOTAL");
         // Disk rows are limited to what fits below the header line.
         foreach (DiskSnapshot disk in snapshot.Disks.Take(Math.Max(0, h - 6)))
         {
             string label = Text.Fit(disk.Name + " " + disk.Format, 10);
-            canvas.Text(row, x + 2, "\u001b[38;2;255;255;255m", $"{label,-10} {Units.Size(disk.UsedBytes),10} {Units.Size(disk.FreeBytes),10} {Units.Size(disk.TotalBytes),10}");
+            canvas.Text(row, x + 2, Theme.Muted, $"{label,-10} {Units.Size(disk.UsedBytes),10} {Units.Size(disk.FreeBytes),10} {Units.Size(disk.TotalBytes),10}");
             canvas.Text(row, x + w - 13, Color.Percent(disk.UsedPercent), $"{disk.UsedPercent,5:0}%");
             row++;
         }
@@ -1809,17 +1809,17 @@ internal sealed class MonitorApp : IDisposable
         // window.
         KeepSelectionVisible(selectedUsbDevice, deviceVisible, ref usbScrollOffset);
         int present = snapshot.UsbDevices.Count(d => d.Present);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Connected {present}  Installed USB devices {snapshot.UsbDevices.Count}  Drivers {snapshot.UsbDrivers.Count}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  PRES  STATUS       CLASS        NAME");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Connected {present}  Installed USB devices {snapshot.UsbDevices.Count}  Drivers {snapshot.UsbDrivers.Count}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  PRES  STATUS       CLASS        NAME");
         for (int i = 0; i < deviceVisible && i + usbScrollOffset < devices.Count; i++)
         {
             UsbDeviceSnapshot device = devices[i + usbScrollOffset];
             int row = y + 3 + i;
             bool selected = i + usbScrollOffset == selectedUsbDevice;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : device.Present ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;205;219;236m";
+            string color = selected ? Theme.Selected : device.Present ? Theme.Muted : Theme.SoftText;
             string pointer = selected ? ">" : " ";
             string presence = device.Present ? "yes" : "no ";
-            string status = string.Equals(device.Status, "OK", StringComparison.OrdinalIgnoreCase) ? color : "\u001b[38;2;255;219;128m";
+            string status = string.Equals(device.Status, "OK", StringComparison.OrdinalIgnoreCase) ? color : Theme.Warn;
             canvas.Text(row, x + 2, color, $"{pointer} {presence,-4} ");
             canvas.Text(row, x + 10, status, $"{Text.Fit(device.Status, 10),-10}");
             canvas.Text(row, x + 22, color, $"{Text.Fit(device.Class, 11),-11} {Text.Fit(device.Name, Math.Max(8, w - 37))}");
@@ -1828,31 +1828,31 @@ internal sealed class MonitorApp : IDisposable
         {
             UsbDeviceSnapshot selected = devices[selectedUsbDevice];
             int detailRow = y + driverTop - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit("Selected USB: " + selected.Name, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"Status {selected.Status}  Class {selected.Class}  InstanceId: {selected.InstanceId}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit("Selected USB: " + selected.Name, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"Status {selected.Status}  Class {selected.Class}  InstanceId: {selected.InstanceId}", Math.Max(5, w - 4)));
             // Pending actions only store an ID string. A confirm hint is shown when the selected
             // row's key equals that ID, whatever the action kind.
             bool confirming = pendingAction?.Id == selected.InstanceId;
-            canvas.Text(detailRow + 3, x + 2, confirming ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", confirming
+            canvas.Text(detailRow + 3, x + 2, confirming ? Theme.Warn : Theme.SoftText, confirming
                 ? "Enter confirms action, Esc cancels"
                 : "d/x/Delete disable device  a enable device  c copy InstanceId  e export CSV  r refresh");
         }
         else if (devices.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No USB devices match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No USB devices match the current filter.");
         }
 
         int driverY = y + driverTop;
-        canvas.Text(driverY, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-        canvas.Text(driverY + 1, x + 2, "\u001b[1;38;2;245;169;184m", " INSTALLED USB DRIVERS");
-        canvas.Text(driverY + 2, x + 2, "\u001b[1;38;2;245;169;184m", " INF             PROVIDER           VERSION         DEVICE");
+        canvas.Text(driverY, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+        canvas.Text(driverY + 1, x + 2, Theme.Title, " INSTALLED USB DRIVERS");
+        canvas.Text(driverY + 2, x + 2, Theme.Title, " INF             PROVIDER           VERSION         DEVICE");
         int driverRows = Math.Max(0, h - driverTop - 4);
         int driverRow = driverY + 3;
         foreach (UsbDriverSnapshot driver in snapshot.UsbDrivers.Take(driverRows))
         {
             string text = $"{Text.Fit(driver.InfName, 15),-15} {Text.Fit(driver.Provider, 18),-18} {Text.Fit(driver.Version, 14),-14} {Text.Fit(driver.DeviceName, Math.Max(8, w - 57))}";
-            canvas.Text(driverRow++, x + 2, "\u001b[38;2;255;255;255m", Text.Fit(text, w - 4));
+            canvas.Text(driverRow++, x + 2, Theme.Muted, Text.Fit(text, w - 4));
         }
     }
 
@@ -1866,17 +1866,17 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedService, visibleRows, ref serviceScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Services {snapshot.Services.Count}  Running {running}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  STATE       START       PID      NAME                 DISPLAY");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Services {snapshot.Services.Count}  Running {running}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  STATE       START       PID      NAME                 DISPLAY");
         for (int i = 0; i < visibleRows && i + serviceScrollOffset < services.Count; i++)
         {
             ServiceSnapshot service = services[i + serviceScrollOffset];
             int row = y + 3 + i;
             bool selected = i + serviceScrollOffset == selectedService;
             bool running_ = string.Equals(service.State, "Running", StringComparison.OrdinalIgnoreCase);
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : running_ ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;205;219;236m";
+            string color = selected ? Theme.Selected : running_ ? Theme.Muted : Theme.SoftText;
             string pointer = selected ? ">" : " ";
-            string stateColor = running_ ? color : "\u001b[38;2;255;219;128m";
+            string stateColor = running_ ? color : Theme.Warn;
             canvas.Text(row, x + 2, color, pointer);
             canvas.Text(row, x + 4, stateColor, $"{Text.Fit(service.State, 10),-10}");
             string text = $" {Text.Fit(service.StartMode, 10),-10} {service.ProcessId,7}  {Text.Fit(service.Name, 20),-20} {Text.Fit(service.DisplayName, Math.Max(8, w - 60))}";
@@ -1886,17 +1886,17 @@ internal sealed class MonitorApp : IDisposable
         {
             ServiceSnapshot selected = services[selectedService];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit($"Selected service: {selected.Name}  ({selected.DisplayName})", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"State {selected.State}  Start {selected.StartMode}  PID {selected.ProcessId}  Depends: {Blank(selected.DependsOn)}  Used by: {Blank(selected.DependedOnBy)}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit($"Selected service: {selected.Name}  ({selected.DisplayName})", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"State {selected.State}  Start {selected.StartMode}  PID {selected.ProcessId}  Depends: {Blank(selected.DependsOn)}  Used by: {Blank(selected.DependedOnBy)}", Math.Max(5, w - 4)));
             bool confirming = pendingAction?.Id == selected.Name;
-            canvas.Text(detailRow + 3, x + 2, confirming ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", confirming
+            canvas.Text(detailRow + 3, x + 2, confirming ? Theme.Warn : Theme.SoftText, confirming
                 ? "Enter confirms action, Esc cancels"
                 : "o/x/Delete stop  r restart  a start  c copy name  e export CSV  Tab refresh");
         }
         else if (services.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No services match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No services match the current filter.");
         }
     }
 
@@ -1911,14 +1911,14 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedNetworkConnection, visibleRows, ref networkScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"TCP/UDP {snapshot.NetworkConnections.Count}  Established {established}  Listening {listening}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  PROTO  STATE         LOCAL                         REMOTE                        PID   PROCESS");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"TCP/UDP {snapshot.NetworkConnections.Count}  Established {established}  Listening {listening}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  PROTO  STATE         LOCAL                         REMOTE                        PID   PROCESS");
         for (int i = 0; i < visibleRows && i + networkScrollOffset < connections.Count; i++)
         {
             NetworkConnectionSnapshot c = connections[i + networkScrollOffset];
             int row = y + 3 + i;
             bool selected = i + networkScrollOffset == selectedNetworkConnection;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : string.Equals(c.State, "Established", StringComparison.OrdinalIgnoreCase) ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;205;219;236m";
+            string color = selected ? Theme.Selected : string.Equals(c.State, "Established", StringComparison.OrdinalIgnoreCase) ? Theme.Muted : Theme.SoftText;
             string text = $"{(selected ? ">" : " ")} {c.Protocol,-5} {Text.Fit(c.State, 12),-12} {Text.Fit(c.LocalEndpoint, 29),-29} {Text.Fit(c.RemoteEndpoint, 29),-29} {c.ProcessId,5} {Text.Fit(c.ProcessName, Math.Max(8, w - 91))}";
             canvas.Text(row, x + 2, color, Text.Fit(text, w - 4));
         }
@@ -1926,17 +1926,17 @@ internal sealed class MonitorApp : IDisposable
         {
             NetworkConnectionSnapshot selected = connections[selectedNetworkConnection];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit($"Selected connection: {selected.Protocol} {selected.LocalEndpoint} -> {selected.RemoteEndpoint}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"State {selected.State}  PID {selected.ProcessId}  Process {selected.ProcessName}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == selected.ProcessId.ToString(CultureInfo.InvariantCulture) ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m",
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit($"Selected connection: {selected.Protocol} {selected.LocalEndpoint} -> {selected.RemoteEndpoint}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"State {selected.State}  PID {selected.ProcessId}  Process {selected.ProcessName}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == selected.ProcessId.ToString(CultureInfo.InvariantCulture) ? Theme.Warn : Theme.SoftText,
                 pendingAction?.Id == selected.ProcessId.ToString(CultureInfo.InvariantCulture)
                     ? "Enter confirms kill, Esc cancels"
                     : "x/Delete kill owning process  c copy endpoint  e export CSV  r refresh");
         }
         else if (connections.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No network connections match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No network connections match the current filter.");
         }
     }
 
@@ -1949,14 +1949,14 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedStartupItem, visibleRows, ref startupScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Startup entries {snapshot.StartupItems.Count}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  SOURCE        NAME                         LOCATION / COMMAND");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Startup entries {snapshot.StartupItems.Count}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  SOURCE        NAME                         LOCATION / COMMAND");
         for (int i = 0; i < visibleRows && i + startupScrollOffset < items.Count; i++)
         {
             StartupItemSnapshot item = items[i + startupScrollOffset];
             int row = y + 3 + i;
             bool selected = i + startupScrollOffset == selectedStartupItem;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : "\u001b[38;2;255;255;255m";
+            string color = selected ? Theme.Selected : Theme.Muted;
             string text = $"{(selected ? ">" : " ")} {Text.Fit(item.Source, 12),-12} {Text.Fit(item.Name, 28),-28} {Text.Fit(item.Location + " :: " + item.Command, Math.Max(8, w - 50))}";
             canvas.Text(row, x + 2, color, Text.Fit(text, w - 4));
         }
@@ -1964,14 +1964,14 @@ internal sealed class MonitorApp : IDisposable
         {
             StartupItemSnapshot item = items[selectedStartupItem];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit("Selected startup: " + item.Name + "  Source " + item.Source, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit("Location " + item.Location + "  Command: " + item.Command, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, "\u001b[38;2;205;219;236m", "c copy command  e export CSV  r refresh");
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit("Selected startup: " + item.Name + "  Source " + item.Source, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit("Location " + item.Location + "  Command: " + item.Command, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, Theme.SoftText, "c copy command  e export CSV  r refresh");
         }
         else if (items.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No startup entries match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No startup entries match the current filter.");
         }
     }
 
@@ -1986,14 +1986,14 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 5 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedEvent, visibleRows, ref eventScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Last 24h sample {snapshot.Events.Count}  Errors {errors}  Warnings {warnings}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  TIME                LOG          LVL       ID     PROVIDER / MESSAGE");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Last 24h sample {snapshot.Events.Count}  Errors {errors}  Warnings {warnings}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  TIME                LOG          LVL       ID     PROVIDER / MESSAGE");
         for (int i = 0; i < visibleRows && i + eventScrollOffset < events.Count; i++)
         {
             EventSnapshot e = events[i + eventScrollOffset];
             int row = y + 3 + i;
             bool selected = i + eventScrollOffset == selectedEvent;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : e.Level.Contains("Error", StringComparison.OrdinalIgnoreCase) ? "\u001b[38;2;255;118;150m" : "\u001b[38;2;255;219;128m";
+            string color = selected ? Theme.Selected : e.Level.Contains("Error", StringComparison.OrdinalIgnoreCase) ? Theme.Error : Theme.Warn;
             string when = e.TimeCreated?.ToString("MM-dd HH:mm:ss") ?? "n/a";
             string text = $"{(selected ? ">" : " ")} {when,-16} {Text.Fit(e.LogName, 12),-12} {Text.Fit(e.Level, 9),-9} {e.Id,6} {Text.Fit(e.Provider + ": " + e.Message, Math.Max(8, w - 61))}";
             canvas.Text(row, x + 2, color, Text.Fit(text, w - 4));
@@ -2002,15 +2002,15 @@ internal sealed class MonitorApp : IDisposable
         {
             EventSnapshot e = events[selectedEvent];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit($"Event {e.Id}  {e.Level}  {e.LogName}  {e.TimeCreated}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit("Provider " + e.Provider, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, "\u001b[38;2;205;219;236m", Text.Fit(e.Message, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 4, x + 2, "\u001b[38;2;205;219;236m", "c copy event  e export CSV  r refresh");
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit($"Event {e.Id}  {e.Level}  {e.LogName}  {e.TimeCreated}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit("Provider " + e.Provider, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, Theme.SoftText, Text.Fit(e.Message, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 4, x + 2, Theme.SoftText, "c copy event  e export CSV  r refresh");
         }
         else if (events.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No recent errors or warnings match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No recent errors or warnings match the current filter.");
         }
     }
 
@@ -2024,14 +2024,14 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedDriver, visibleRows, ref driverScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Drivers {snapshot.Drivers.Count}  Running {running}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  STATE       START       NAME                         DISPLAY");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Drivers {snapshot.Drivers.Count}  Running {running}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  STATE       START       NAME                         DISPLAY");
         for (int i = 0; i < visibleRows && i + driverScrollOffset < drivers.Count; i++)
         {
             DriverSnapshot d = drivers[i + driverScrollOffset];
             int row = y + 3 + i;
             bool selected = i + driverScrollOffset == selectedDriver;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : string.Equals(d.State, "Running", StringComparison.OrdinalIgnoreCase) ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;205;219;236m";
+            string color = selected ? Theme.Selected : string.Equals(d.State, "Running", StringComparison.OrdinalIgnoreCase) ? Theme.Muted : Theme.SoftText;
             string text = $"{(selected ? ">" : " ")} {Text.Fit(d.State, 10),-10} {Text.Fit(d.StartMode, 10),-10} {Text.Fit(d.Name, 28),-28} {Text.Fit(d.DisplayName, Math.Max(8, w - 56))}";
             canvas.Text(row, x + 2, color, Text.Fit(text, w - 4));
         }
@@ -2039,16 +2039,16 @@ internal sealed class MonitorApp : IDisposable
         {
             DriverSnapshot driver = drivers[selectedDriver];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit($"Selected driver: {driver.Name}  ({driver.DisplayName})", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"State {driver.State}  Start {driver.StartMode}  Path: {driver.Path ?? "n/a"}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == driver.Name ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", pendingAction?.Id == driver.Name
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit($"Selected driver: {driver.Name}  ({driver.DisplayName})", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"State {driver.State}  Start {driver.StartMode}  Path: {driver.Path ?? "n/a"}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == driver.Name ? Theme.Warn : Theme.SoftText, pendingAction?.Id == driver.Name
                 ? "Enter confirms action, Esc cancels"
                 : "o/x/Delete stop driver  a start driver  c copy name  e export CSV  r refresh");
         }
         else if (drivers.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No drivers match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No drivers match the current filter.");
         }
     }
 
@@ -2078,9 +2078,9 @@ internal sealed class MonitorApp : IDisposable
             string color = i switch
             {
                 0 => Color.Percent(100 - health.Score),
-                1 or 2 or 4 => lines[i].Contains("False", StringComparison.OrdinalIgnoreCase) || lines[i].Contains("Off", StringComparison.OrdinalIgnoreCase) ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;91;206;250m",
-                6 => security.PendingReboot ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;147;232;178m",
-                _ => "\u001b[38;2;255;255;255m"
+                1 or 2 or 4 => lines[i].Contains("False", StringComparison.OrdinalIgnoreCase) || lines[i].Contains("Off", StringComparison.OrdinalIgnoreCase) ? Theme.Warn : Theme.Highlight,
+                6 => security.PendingReboot ? Theme.Warn : Theme.Ok,
+                _ => Theme.Muted
             };
             canvas.Text(y + 1 + i, x + 2, color, Text.Fit(lines[i], Math.Max(5, w - 4)));
         }
@@ -2097,14 +2097,14 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedTask, visibleRows, ref taskScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Tasks {snapshot.ScheduledTasks.Count}  Enabled {enabled}  Running {running}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  EN  STATE       LAST RUN           NEXT RUN           PATH / NAME");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Tasks {snapshot.ScheduledTasks.Count}  Enabled {enabled}  Running {running}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  EN  STATE       LAST RUN           NEXT RUN           PATH / NAME");
         for (int i = 0; i < visibleRows && i + taskScrollOffset < tasks.Count; i++)
         {
             ScheduledTaskSnapshot t = tasks[i + taskScrollOffset];
             int row = y + 3 + i;
             bool selected = i + taskScrollOffset == selectedTask;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : t.Enabled ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;205;219;236m";
+            string color = selected ? Theme.Selected : t.Enabled ? Theme.Muted : Theme.SoftText;
             string last = t.LastRunTime?.ToString("MM-dd HH:mm") ?? "n/a";
             string next = t.NextRunTime?.ToString("MM-dd HH:mm") ?? "n/a";
             string text = $"{(selected ? ">" : " ")} {(t.Enabled ? "yes" : "no "),-3} {Text.Fit(t.State, 10),-10} {last,-16} {next,-16} {Text.Fit(t.TaskPath + t.TaskName, Math.Max(8, w - 56))}";
@@ -2114,16 +2114,16 @@ internal sealed class MonitorApp : IDisposable
         {
             ScheduledTaskSnapshot task = tasks[selectedTask];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit("Selected task: " + task.TaskPath + task.TaskName, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"State {task.State}  Enabled {task.Enabled}  Action: {task.Action}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == task.Id ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", pendingAction?.Id == task.Id
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit("Selected task: " + task.TaskPath + task.TaskName, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"State {task.State}  Enabled {task.Enabled}  Action: {task.Action}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == task.Id ? Theme.Warn : Theme.SoftText, pendingAction?.Id == task.Id
                 ? "Enter confirms action, Esc cancels"
                 : "x start task  a enable  d/Delete disable  c copy name  e export CSV  r refresh");
         }
         else if (tasks.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No scheduled tasks match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No scheduled tasks match the current filter.");
         }
     }
 
@@ -2137,15 +2137,15 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedFirewallRule, visibleRows, ref firewallScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Rules {snapshot.FirewallRules.Count}  Enabled {enabled}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  EN  DIR       ACTION    PROFILE        DISPLAY NAME");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Rules {snapshot.FirewallRules.Count}  Enabled {enabled}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  EN  DIR       ACTION    PROFILE        DISPLAY NAME");
         for (int i = 0; i < visibleRows && i + firewallScrollOffset < rules.Count; i++)
         {
             FirewallRuleSnapshot r = rules[i + firewallScrollOffset];
             int row = y + 3 + i;
             bool selected = i + firewallScrollOffset == selectedFirewallRule;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : r.Enabled ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;205;219;236m";
-            string action = string.Equals(r.Action, "Block", StringComparison.OrdinalIgnoreCase) ? "\u001b[38;2;255;219;128m" : color;
+            string color = selected ? Theme.Selected : r.Enabled ? Theme.Muted : Theme.SoftText;
+            string action = string.Equals(r.Action, "Block", StringComparison.OrdinalIgnoreCase) ? Theme.Warn : color;
             canvas.Text(row, x + 2, color, $"{(selected ? ">" : " ")} {(r.Enabled ? "yes" : "no "),-3} {Text.Fit(r.Direction, 9),-9}");
             canvas.Text(row, x + 18, action, $"{Text.Fit(r.Action, 8),-8}");
             canvas.Text(row, x + 27, color, $"{Text.Fit(r.Profile, 14),-14} {Text.Fit(r.DisplayName, Math.Max(8, w - 44))}");
@@ -2154,16 +2154,16 @@ internal sealed class MonitorApp : IDisposable
         {
             FirewallRuleSnapshot rule = rules[selectedFirewallRule];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit("Selected rule: " + rule.DisplayName, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"Name {rule.Name}  Enabled {rule.Enabled}  {rule.Direction} {rule.Action} {rule.Profile}  Group {Blank(rule.Group)}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == rule.Name ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", pendingAction?.Id == rule.Name
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit("Selected rule: " + rule.DisplayName, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"Name {rule.Name}  Enabled {rule.Enabled}  {rule.Direction} {rule.Action} {rule.Profile}  Group {Blank(rule.Group)}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, pendingAction?.Id == rule.Name ? Theme.Warn : Theme.SoftText, pendingAction?.Id == rule.Name
                 ? "Enter confirms action, Esc cancels"
                 : "a enable rule  d/x/Delete disable rule  c copy name  e export CSV  r refresh");
         }
         else if (rules.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No firewall rules match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No firewall rules match the current filter.");
         }
     }
 
@@ -2179,14 +2179,14 @@ internal sealed class MonitorApp : IDisposable
         int detailH = h >= 14 ? 4 : 0;
         int visibleRows = Math.Max(0, h - 4 - detailH);
         KeepSelectionVisible(selectedUser, visibleRows, ref userScrollOffset);
-        canvas.Text(y + 1, x + 2, "\u001b[38;2;91;206;250m", $"Entries {snapshot.LocalUsers.Count}  Enabled users {enabled}  Admin entries {admins}");
-        canvas.Text(y + 2, x + 2, "\u001b[1;38;2;245;169;184m", "  KIND    EN  ADM LAST LOGON        NAME / DETAILS");
+        canvas.Text(y + 1, x + 2, Theme.Highlight, $"Entries {snapshot.LocalUsers.Count}  Enabled users {enabled}  Admin entries {admins}");
+        canvas.Text(y + 2, x + 2, Theme.Title, "  KIND    EN  ADM LAST LOGON        NAME / DETAILS");
         for (int i = 0; i < visibleRows && i + userScrollOffset < users.Count; i++)
         {
             LocalUserSnapshot u = users[i + userScrollOffset];
             int row = y + 3 + i;
             bool selected = i + userScrollOffset == selectedUser;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : u.IsAdmin ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;255;255;255m";
+            string color = selected ? Theme.Selected : u.IsAdmin ? Theme.Warn : Theme.Muted;
             string last = u.LastLogon?.ToString("MM-dd HH:mm") ?? "n/a";
             // Groups show their member list, and users show their description.
             string detail = string.Equals(u.Kind, "Group", StringComparison.OrdinalIgnoreCase) ? u.Members : u.Description ?? "";
@@ -2197,14 +2197,14 @@ internal sealed class MonitorApp : IDisposable
         {
             LocalUserSnapshot user = users[selectedUser];
             int detailRow = y + h - detailH;
-            canvas.Text(detailRow, x + 2, "\u001b[38;2;91;206;250m", new string('-', Math.Max(1, w - 4)));
-            canvas.Text(detailRow + 1, x + 2, "\u001b[38;2;91;206;250m", Text.Fit("Selected " + user.Kind + ": " + user.Name, Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"Enabled {user.Enabled}  Admin {user.IsAdmin}  LastLogon {user.LastLogon?.ToString("yyyy-MM-dd HH:mm:ss") ?? "n/a"}  Members: {Blank(user.Members)}", Math.Max(5, w - 4)));
-            canvas.Text(detailRow + 3, x + 2, "\u001b[38;2;205;219;236m", "c copy entry  e export CSV  r refresh");
+            canvas.Text(detailRow, x + 2, Theme.Border, new string('-', Math.Max(1, w - 4)));
+            canvas.Text(detailRow + 1, x + 2, Theme.Highlight, Text.Fit("Selected " + user.Kind + ": " + user.Name, Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 2, x + 2, Theme.Muted, Text.Fit($"Enabled {user.Enabled}  Admin {user.IsAdmin}  LastLogon {user.LastLogon?.ToString("yyyy-MM-dd HH:mm:ss") ?? "n/a"}  Members: {Blank(user.Members)}", Math.Max(5, w - 4)));
+            canvas.Text(detailRow + 3, x + 2, Theme.SoftText, "c copy entry  e export CSV  r refresh");
         }
         else if (users.Count == 0)
         {
-            canvas.Text(y + 3, x + 2, "\u001b[38;2;255;219;128m", "No users or groups match the current filter.");
+            canvas.Text(y + 3, x + 2, Theme.Warn, "No users or groups match the current filter.");
         }
     }
 
@@ -2239,13 +2239,13 @@ internal sealed class MonitorApp : IDisposable
         else if (selectedProcess >= scrollOffset + visibleRows)
             scrollOffset = selectedProcess - visibleRows + 1;
 
-        canvas.Text(y + 1, x + 2, "\u001b[1;38;2;245;169;184m", " PID     CPU%     MEM       THR   NAME");
+        canvas.Text(y + 1, x + 2, Theme.Title, " PID     CPU%     MEM       THR   NAME");
         for (int i = 0; i < visibleRows && i + scrollOffset < processes.Count; i++)
         {
             ProcessSnapshot p = processes[i + scrollOffset];
             int row = y + 2 + i;
             bool selected = i + scrollOffset == selectedProcess;
-            string color = selected ? "\u001b[1;38;2;255;255;255m\u001b[48;2;76;48;72m" : p.CpuPercent > 15 ? "\u001b[38;2;245;169;184m" : "\u001b[38;2;255;255;255m";
+            string color = selected ? Theme.Selected : p.CpuPercent > 15 ? Theme.Cpu : Theme.Muted;
             string pointer = selected ? ">" : " ";
             int nameWidth = Math.Max(8, w - 39);
             int depth = GetTreeDepth(p);
@@ -2260,11 +2260,11 @@ internal sealed class MonitorApp : IDisposable
         {
             ProcessSnapshot selected = processes[selectedProcess];
             int detailY = y + h - detailH;
-            canvas.Text(detailY, x + 2, "\u001b[38;2;91;206;250m", new string('─', Math.Max(1, w - 4)));
-            canvas.Text(detailY + 1, x + 2, "\u001b[38;2;91;206;250m", $"Selected PID {selected.Pid}  PPID {selected.ParentPid}  {selected.Name}");
-            canvas.Text(detailY + 1, x + Math.Min(w - 38, 42), selected.Responding ? "\u001b[38;2;255;255;255m" : "\u001b[38;2;255;219;128m", $"CPU {selected.CpuPercent:0.0}%  MEM {Units.Size(selected.MemoryBytes)}  THR {selected.ThreadCount}  HND {selected.HandleCount}");
+            canvas.Text(detailY, x + 2, Theme.Border, new string('─', Math.Max(1, w - 4)));
+            canvas.Text(detailY + 1, x + 2, Theme.Highlight, $"Selected PID {selected.Pid}  PPID {selected.ParentPid}  {selected.Name}");
+            canvas.Text(detailY + 1, x + Math.Min(w - 38, 42), selected.Responding ? Theme.Muted : Theme.Warn, $"CPU {selected.CpuPercent:0.0}%  MEM {Units.Size(selected.MemoryBytes)}  THR {selected.ThreadCount}  HND {selected.HandleCount}");
             string started = selected.StartTime?.ToString("yyyy-MM-dd HH:mm:ss") ?? "n/a";
-            canvas.Text(detailY + 2, x + 2, "\u001b[38;2;255;255;255m", Text.Fit($"Priority {selected.Priority}  Started {started}  Path: {selected.Path ?? "n/a"}", Math.Max(5, w - 4)));
+            canvas.Text(detailY + 2, x + 2, Theme.Muted, Text.Fit($"Priority {selected.Priority}  Started {started}  Path: {selected.Path ?? "n/a"}", Math.Max(5, w - 4)));
             // Only a KillProcess action for this PID counts as confirming here. Priority,
             // tree-kill, suspend and resume prompts do not switch this hint.
             bool confirming = pendingAction?.Kind == PendingActionKind.KillProcess
@@ -2275,19 +2275,19 @@ internal sealed class MonitorApp : IDisposable
                 // RAM graph scale is the process's own peak memory, with a small floor so an empty
                 // history still gives a positive maximum.
                 double maxMemory = Math.Max(0.1, selected.MemoryHistory.Count == 0 ? 0.1 : selected.MemoryHistory.Max());
-                canvas.Text(detailY + 3, x + 2, "\u001b[38;2;245;169;184m", Text.Fit("CPU " + Graph.Line(selected.CpuHistory, half, 100), Math.Max(5, half + 5)));
-                canvas.Text(detailY + 3, x + half + 10, "\u001b[38;2;255;255;255m", Text.Fit("RAM " + Graph.Line(selected.MemoryHistory, half, maxMemory), Math.Max(5, half + 5)));
-                canvas.Text(detailY + 4, x + 2, "\u001b[38;2;255;255;255m", $"Network conns {selected.NetworkConnectionCount}  established {selected.EstablishedConnectionCount}");
-                canvas.Text(detailY + 5, x + 2, confirming ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", confirming ? "Enter confirms action, Esc cancels" : "x kill  b kill tree  z suspend  u resume  p AboveNormal  n Normal  c copy  e export");
+                canvas.Text(detailY + 3, x + 2, Theme.Cpu, Text.Fit("CPU " + Graph.Line(selected.CpuHistory, half, 100), Math.Max(5, half + 5)));
+                canvas.Text(detailY + 3, x + half + 10, Theme.Memory, Text.Fit("RAM " + Graph.Line(selected.MemoryHistory, half, maxMemory), Math.Max(5, half + 5)));
+                canvas.Text(detailY + 4, x + 2, Theme.Muted, $"Network conns {selected.NetworkConnectionCount}  established {selected.EstablishedConnectionCount}");
+                canvas.Text(detailY + 5, x + 2, confirming ? Theme.Warn : Theme.SoftText, confirming ? "Enter confirms action, Esc cancels" : "x kill  b kill tree  z suspend  u resume  p AboveNormal  n Normal  c copy  e export");
             }
             else
             {
-                canvas.Text(detailY + 3, x + 2, confirming ? "\u001b[38;2;255;219;128m" : "\u001b[38;2;205;219;236m", confirming ? "Enter confirms kill, Esc cancels" : "x kill  b kill tree  z suspend  u resume  p/n priority  c copy  e export");
+                canvas.Text(detailY + 3, x + 2, confirming ? Theme.Warn : Theme.SoftText, confirming ? "Enter confirms kill, Esc cancels" : "x kill  b kill tree  z suspend  u resume  p/n priority  c copy  e export");
             }
         }
         else if (processes.Count == 0)
         {
-            canvas.Text(y + 2, x + 2, "\u001b[38;2;255;219;128m", "No processes match the current filter.");
+            canvas.Text(y + 2, x + 2, Theme.Warn, "No processes match the current filter.");
         }
     }
 
@@ -2349,7 +2349,7 @@ internal sealed class MonitorApp : IDisposable
         int y = (height - h) / 2 + 1;
         canvas.Box(x, y, w, h, "help");
         for (int i = 0; i < Math.Max(0, h - 2) && i < lines.Length; i++)
-            canvas.Text(y + 1 + i, x + 1, "\u001b[38;2;91;206;250m", (" " + Text.Fit(lines[i], w - 3)).PadRight(w - 2));
+            canvas.Text(y + 1 + i, x + 1, Theme.Highlight, (" " + Text.Fit(lines[i], w - 3)).PadRight(w - 2));
     }
 
     /// <summary>

@@ -69,10 +69,10 @@ internal static class Color {
     /// green.
     /// </summary>
     public static string Percent(double percent) =>
-        percent >= 90 ? "\u001b[38;2;255;118;150m"
-        : percent >= 70 ? "\u001b[38;2;255;219;128m"
-        : percent >= 40 ? "\u001b[38;2;91;206;250m"
-        : "\u001b[38;2;147;232;178m";
+        percent >= 90 ? Theme.Error
+        : percent >= 70 ? Theme.Warn
+        : percent >= 40 ? Theme.Highlight
+        : Theme.Ok;
 }
 
 internal static class Terminal {
