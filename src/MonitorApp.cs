@@ -1500,7 +1500,7 @@ internal sealed class MonitorApp : IDisposable
         }
 
         DateTime now = DateTime.Now;
-        string header = $" PellazoTop v0.7 ";
+        string header = " PellazoTop v0.7 ";
         string mode = paused ? "PAUSED" : $"{intervalMs} ms";
         string headerMode = filtering
             ? "FILTER:" + GetCurrentFilter() + "_"
@@ -1744,8 +1744,8 @@ internal sealed class MonitorApp : IDisposable
         canvas.Box(x, y, w, h, "mem / net");
         MemorySnapshot mem = snapshot.Memory;
         // Byte counts are converted with 1024-based steps to GiB.
-        double usedGiB = mem.UsedBytes / 1024.0 / 1024.0 / 1024.0;
-        double totalGiB = mem.TotalBytes / 1024.0 / 1024.0 / 1024.0;
+        double usedGiB = mem.UsedBytes / Units.Gib;
+        double totalGiB = mem.TotalBytes / Units.Gib;
         canvas.Text(y + 1, x + 2, Theme.Highlight, $"RAM {usedGiB:0.0}/{totalGiB:0.0} GiB");
         canvas.Text(y + 1, x + Math.Min(w - 16, 24), Color.Percent(mem.UsedPercent), Meter(mem.UsedPercent, Math.Max(8, w - 32)));
         canvas.Text(y + 2, x + 2, Theme.Memory, Graph.Line(mem.History, Math.Max(1, w - 4), 100));
@@ -1873,10 +1873,10 @@ internal sealed class MonitorApp : IDisposable
             ServiceSnapshot service = services[i + serviceScrollOffset];
             int row = y + 3 + i;
             bool selected = i + serviceScrollOffset == selectedService;
-            bool running_ = string.Equals(service.State, "Running", StringComparison.OrdinalIgnoreCase);
-            string color = selected ? Theme.Selected : running_ ? Theme.Muted : Theme.SoftText;
+            bool serviceRunning = string.Equals(service.State, "Running", StringComparison.OrdinalIgnoreCase);
+            string color = selected ? Theme.Selected : serviceRunning ? Theme.Muted : Theme.SoftText;
             string pointer = selected ? ">" : " ";
-            string stateColor = running_ ? color : Theme.Warn;
+            string stateColor = serviceRunning ? color : Theme.Warn;
             canvas.Text(row, x + 2, color, pointer);
             canvas.Text(row, x + 4, stateColor, $"{Text.Fit(service.State, 10),-10}");
             string text = $" {Text.Fit(service.StartMode, 10),-10} {service.ProcessId,7}  {Text.Fit(service.Name, 20),-20} {Text.Fit(service.DisplayName, Math.Max(8, w - 60))}";

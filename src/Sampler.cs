@@ -459,7 +459,7 @@ internal sealed class Sampler : IDisposable
                     this.processMemHistory[pid] = memSeries;
                     AddHistory(cpuSeries, cpuPercent, 90);
                     // Memory history is stored in GiB. For example, 536870912 bytes becomes 0.5.
-                    AddHistory(memSeries, memory / 1024d / 1024 / 1024, 90);
+                    AddHistory(memSeries, memory / Units.Gib, 90);
 
                     processes.Add(new ProcessSnapshot(pid, parents.GetValueOrDefault(pid), name, cpuPercent, memory, threads, handles, priority, responding, startTime, path, connectionsByPid.GetValueOrDefault(pid), establishedByPid.GetValueOrDefault(pid), cpuSeries.ToArray(), memSeries.ToArray()));
                 }

@@ -1,7 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Net.NetworkInformation;
-using System.Text.Json;
 
 namespace WinBtop;
 
