@@ -55,8 +55,11 @@ internal sealed class Machine
     {
         var env = string.Join(' ', Environment().Select(e => $"{e.Name}='{e.Value}'"));
         var screen = new Screen($"winbtop-{Guid.NewGuid():N}");
-        Screen.Tmux("new-session", "-d", "-s", screen.Name, "-x", $"{width}", "-y", $"{height}", "-c", Dir,
+        // A session made while another test's kill-session ends the tmux server is lost ("server
+        // exited unexpectedly"), so it is made again until tmux lists it.
+        do Screen.Tmux("new-session", "-d", "-s", screen.Name, "-x", $"{width}", "-y", $"{height}", "-c", Dir,
             $"env {env} TERM=xterm-256color '{Path.Combine(Stubs, "run")}'; echo \"exit code $?\"; sleep 600");
+        while (!Screen.Tmux("list-sessions", "-F", "#{session_name}").Split('\n').Contains(screen.Name));
         if (width >= 80 && height >= 24)
         {
             screen.WaitFor("Windows Terminal system cockpit v0.7");
