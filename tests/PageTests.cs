@@ -89,10 +89,13 @@ public class PageTests
         Assert.Equal("Defender RT True; AV True; FW D/P/P True/True/True; LatestHotFix KB5032189 2026-12-02; PendingReboot False; GPU Intel(R) UHD Graphics 620; Thermal 40.1 C", machine.Clipboard);
 
         var healthy = int.Parse(Regex.Match(screen.Text, @"Health score: (\d+)%").Groups[1].Value);
+        // Every flag goes off (54 points), so a CPU load that changed between the reads (up to 20) cannot hide the drop.
+        machine.Data["Defender"]!["RealTimeProtectionEnabled"] = false;
         machine.Data["Defender"]!["AntivirusEnabled"] = false;
-        machine["FirewallProfiles"][2]!["Enabled"] = "False";
+        foreach (var profile in machine["FirewallProfiles"])
+            profile!["Enabled"] = "False";
         machine.Save();
-        text = screen.Keys("r").WaitFor("Firewall domain/private/public: True / True / False");
+        text = screen.Keys("r").WaitFor("Firewall domain/private/public: False / False / False");
         Assert.Contains("Defender antivirus: False", text);
         Assert.True(int.Parse(Regex.Match(text, @"Health score: (\d+)%").Groups[1].Value) < healthy - 20);
     }
