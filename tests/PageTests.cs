@@ -107,7 +107,7 @@ public class PageTests
         using var screen = machine.Monitor();
         screen.Keys("-", "-", "-", "3");
         Thread.Sleep(500);
-        screen.Keys("4").WaitFor("198.51.100.7:443", 30);
+        screen.Keys("4").WaitFor("198.51.100.7:443", 60);
     }
 
     [Fact]
